@@ -69,8 +69,14 @@ public static class Example
 		{
 			if (lines.TryTake(out string line, 20) && line.Trim() != "")
 			{
-				try { Console.WriteLine(line + ": " + Show(Run(line))); }
-				catch (Exception e) { Console.WriteLine(line + ": error " + (e.InnerException ?? e).Message); }
+				try {
+					object result = Run(line);
+					if (result != null)
+						Console.WriteLine(line + ": " + Show(result));
+				}
+				catch (Exception e) {
+					Console.WriteLine(line + ": error " + (e.InnerException ?? e).Message);
+				}
 			}
 			CaldafenMatchSDK.RunCallback();
 		}
