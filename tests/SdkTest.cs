@@ -37,13 +37,13 @@ public abstract class SdkTest : IDisposable
 		peers.ForEach(p => p.Dispose());
 	}
 
-	// Runs callbacks until the event comes, takes it and checks its result.
-	protected T Next<T>(string name, ElnoNoResult result = ElnoNoResult.Success)
+	// Runs callbacks until the event comes (one that matches, if given), takes it and checks its result.
+	protected T Next<T>(string name, ElnoNoResult result = ElnoNoResult.Success, Func<T, bool> match = null)
 	{
 		for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 10; Thread.Sleep(5))
 		{
 			CaldafenMatchSDK.RunCallback();
-			int i = events.FindIndex(e => e.name == name);
+			int i = events.FindIndex(e => e.name == name && (match == null || match((T)e.args[e.args.Length - 1])));
 			if (i < 0)
 				continue;
 			object[] args = events[i].args;

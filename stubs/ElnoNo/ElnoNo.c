@@ -80,7 +80,7 @@ static void add_field(Buf *b, const char *p, size_t n)
 	add(b, " ", 1);
 	for (size_t i = 0; i < n; i++) {
 		unsigned char c = p[i];
-		if (isalnum(c) || strchr("-._~", c))
+		if (isalnum(c) || (c && strchr("-._~", c)))
 			add(b, (char *)&c, 1);
 		else
 			add(b, hex, snprintf(hex, sizeof hex, "%%%02X", c));

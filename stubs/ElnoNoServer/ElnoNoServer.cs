@@ -172,13 +172,16 @@ public class ElnoNoServer
 		Join(user, lobby, type);
 	}
 
+	// Adds the user, unless a member already, and tells the others.
 	void Join(User user, Lobby lobby, FT type)
 	{
-		var member = new Member { User = user };
-		lobby.Members.Add(member);
+		if (lobby.Members.All(m => m.User != user)) {
+			var member = new Member { User = user };
+			lobby.Members.Add(member);
+			foreach (Member other in lobby.Members.Where(m => m != member))
+				Send(other.User, "UserJoin", type, Success, lobby.Id, Entry(lobby, member));
+		}
 		Send(user, "JoinLobby", type, Success, lobby.Title, lobby.Id, lobby.MaxUser, lobby.Password != "", lobby.Data);
-		foreach (Member other in lobby.Members.Where(m => m != member))
-			Send(other.User, "UserJoin", type, Success, lobby.Id, Entry(lobby, member));
 	}
 
 	// Takes a member out; an owner's lobby goes to the member who joined first, an empty lobby is removed.
@@ -242,7 +245,7 @@ public class ElnoNoServer
 			break;
 		case FT.JoinLobby: {
 			ElnoNoResult result = lobby == null ? LobbyNotFound : lobby.Banned.Contains(user) ? Banned
-				: lobby.Password != Text(2) ? WrongPassword : lobby.Members.Count >= lobby.MaxUser ? LobbyFull : Success;
+				: lobby.Password != Text(2) ? WrongPassword : me == null && lobby.Members.Count >= lobby.MaxUser ? LobbyFull : Success;
 			if (!Fails(user, result, "JoinLobby", type, "", id))
 				Join(user, lobby, type);
 			break;
@@ -285,6 +288,106 @@ public class ElnoNoServer
 		}
 		case FT.GetMyLobbyList:
 			Send(user, "GetMyLobbyList", type, Success, lobbies.Where(l => l.Members.Any(m => m.User == user)).Select(l => l.Id).ToList());
+			break;
+		case FT.SendLobbyMsg:
+		case FT.SendLobbyBinarydata: {
+			string kind = type == FT.SendLobbyMsg ? "LobbyMessage" : "LobbyBinarydata";
+			object body = type == FT.SendLobbyMsg ? Text(2) : new Raw(f.Length > 2 ? f[2] : "");
+			if (Fails(user, Check(true, false), "Send" + kind, type, id))
+				break;
+			Send(user, "Send" + kind, type, Success, id, 0UL, "", body, Text(3));
+			foreach (Member other in lobby.Members.Where(m => m != me))
+				Send(other.User, "Recv" + kind, type, Success, id, user.UID, user.Nickname, body, Text(3));
+			break;
+		}
+		case FT.StartGame:
+		case FT.EndGame:
+			if (Fails(user, Check(true, true), type.ToString(), type, id))
+				break;
+			foreach (Member member in lobby.Members)
+				Send(member.User, type.ToString(), type, Success, id, Text(2), (int)Number(3));
+			break;
+		case FT.SetLobbyData:
+			if (Fails(user, Check(true, true), "SetLobbyData", type, id, Text(2), Text(3)))
+				break;
+			Put(lobby.Data, Text(2), Text(3));
+			Send(user, "SetLobbyData", type, Success, id, Text(2), Text(3));
+			foreach (Member member in lobby.Members)
+				Send(member.User, "UpdateLobbyData", type, Success, id, lobby.Data);
+			break;
+		case FT.GetLobbyData:
+			if (!Fails(user, Check(false, false), "GetLobbyData", type, id))
+				Send(user, "GetLobbyData", type, Success, id, lobby.Data);
+			break;
+		case FT.SetLobbyUserdata:
+			if (Fails(user, Check(true, false), "SetLobbyUserdata", type, id, Text(2), Text(3)))
+				break;
+			Put(me.Data, Text(2), Text(3));
+			Send(user, "SetLobbyUserdata", type, Success, id, Text(2), Text(3));
+			foreach (Member member in lobby.Members)
+				Send(member.User, "UpdateLobbyUser", type, Success, id, Entry(lobby, me));
+			break;
+		case FT.GetLobbyUserList:
+			if (!Fails(user, Check(false, false), "GetLobbyUserList", type, id))
+				Send(user, "GetLobbyUserList", type, Success, id, lobby.Members.Select(m => Entry(lobby, m)).ToList());
+			break;
+		case FT.GetLobbyBanUserList:
+			if (!Fails(user, Check(false, false), "GetBanUserList", type, id))
+				Send(user, "GetBanUserList", type, Success, id,
+					lobby.Banned.Select(u => new object[] { u.UID, u.Nickname, ElnoNoAffiliation.Member, new List<string[]>() }).ToList());
+			break;
+		case FT.SetLobbyOwner:
+		case FT.KickUser:
+		case FT.BanUser:
+		case FT.UnBanUser: {
+			ulong uid = Number(2);
+			Member target = lobby?.Members.FirstOrDefault(m => m.User.UID == uid);
+			User banned = lobby?.Banned.FirstOrDefault(u => u.UID == uid);
+			ElnoNoResult result = Check(true, true);
+			if (result == Success && (type == FT.UnBanUser ? banned == null : target == null))
+				result = UserNotFound;
+			if (Fails(user, result, type.ToString(), type, id, uid))
+				break;
+			if (type == FT.SetLobbyOwner) {
+				lobby.Owner = target.User;
+				Send(user, "SetLobbyOwner", type, Success, id, uid, target.User.Nickname);
+				foreach (Member member in lobby.Members) {
+					Send(member.User, "UpdateLobbyUser", type, Success, id, Entry(lobby, me));
+					Send(member.User, "UpdateLobbyUser", type, Success, id, Entry(lobby, target));
+				}
+			}
+			else if (type == FT.UnBanUser) {
+				lobby.Banned.Remove(banned);
+				Send(user, "UnBanUser", type, Success, id, uid, banned.Nickname);
+			}
+			else {
+				foreach (Member member in lobby.Members)
+					Send(member.User, type.ToString(), type, Success, id, uid, target.User.Nickname);
+				if (type == FT.BanUser)
+					lobby.Banned.Add(target.User);
+				Remove(lobby, target, type);
+			}
+			break;
+		}
+		case FT.SendLobbyInvitation: {
+			User to = users.FirstOrDefault(u => u.Online && u.UID == Number(2));
+			if (Fails(user, me == null ? NotInLobby : to == null ? UserNotFound : Success, "SendLobbyInvitation", type, id, "", Number(2)))
+				break;
+			Send(user, "SendLobbyInvitation", type, Success, id, lobby.Password, to.UID, to.Nickname, Text(3));
+			Send(to, "RecvLobbyInvitation", type, Success, id, lobby.Password, user.UID, user.Nickname, Text(3));
+			break;
+		}
+		case FT.SendRejectLobbyInvitation: {
+			User to = users.FirstOrDefault(u => u.Online && u.UID == Number(2));
+			if (Fails(user, to == null ? UserNotFound : Success, "SendRejectLobbyInvitation", type, id, Number(2)))
+				break;
+			Send(user, "SendRejectLobbyInvitation", type, Success, id, to.UID, to.Nickname);
+			Send(to, "RecvRejectLobbyInvitation", type, Success, id, user.UID, user.Nickname);
+			break;
+		}
+		case FT.GetMyFriendList:
+			Send(user, "GetMyFriendList", type, Success, users.Where(u => u != user).Select(u =>
+				new object[] { u.UID, u.Nickname, "", u.Online ? ElnoNoUserStatus.Online : ElnoNoUserStatus.Offline }).ToList());
 			break;
 		}
 		return true;
