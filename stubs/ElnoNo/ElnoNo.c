@@ -401,9 +401,11 @@ void ElnoNo_Connect(const char16_t *nickname)
 	char *port = strrchr(host, ':');
 	if (port)
 		*port++ = 0;
-	sock = socket(AF_INET, SOCK_STREAM, 0);
-	if (getaddrinfo(host, port ? port : "7777", &hints, &addr) || connect(sock, addr->ai_addr, addr->ai_addrlen)) {
-		close(sock);
+	if (getaddrinfo(host, port ? port : "7777", &hints, &addr) == 0)
+		sock = socket(addr->ai_family, SOCK_STREAM, 0);
+	if (sock < 0 || connect(sock, addr->ai_addr, addr->ai_addrlen)) {
+		if (sock >= 0)
+			close(sock);
 		sock = -1;
 		push("Connect %d %d cannot%%20reach%%20the%%20server", FT_Connect, NotConnected);
 	} else {
