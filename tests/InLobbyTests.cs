@@ -91,7 +91,8 @@ public class InLobbyTests : SdkTest
 		CaldafenMatchSDK.SetLobbyOwner(lobby, 999999);
 		Next<ElnoNoSetLobbyOwner>("EventSetLobbyOwner", UserNotFound);
 		CaldafenMatchSDK.SetLobbyOwner(lobby, bob.UID);
-		Assert.Equal((bob.UID, "Bob"), (Next<ElnoNoSetLobbyOwner>("EventSetLobbyOwner").toUID, "Bob"));
+		ElnoNoSetLobbyOwner set = Next<ElnoNoSetLobbyOwner>("EventSetLobbyOwner");
+		Assert.Equal((lobby, bob.UID, "Bob"), (set.lobby, set.toUID, set.toNickname));
 		ElnoNoUpdateLobbyUser old = Next<ElnoNoUpdateLobbyUser>("EventUpdateLobbyUser"), now = Next<ElnoNoUpdateLobbyUser>("EventUpdateLobbyUser");
 		Assert.Equal((uid, ElnoNoAffiliation.Member, bob.UID, ElnoNoAffiliation.Owner), (old.UID, old.affiliation, now.UID, now.affiliation));
 		bob.Wait($"EventUpdateLobbyUser Success lobby={lobby} UID={bob.UID} nickname=Bob affiliation=Owner");

@@ -81,10 +81,10 @@ public abstract class SdkTest : IDisposable
 	}
 
 	// Starts the example, connected and in the lobby; this user sees it join.
-	protected Peer Member(string lobby, string password = "")
+	protected Peer Member(string lobby)
 	{
 		Peer peer = Start();
-		peer.Send("JoinLobby " + lobby + " " + (password == "" ? "\"\"" : password)).Wait("EventJoinLobby Success");
+		peer.Send("JoinLobby " + lobby + " \"\"").Wait("EventJoinLobby Success");
 		Next<ElnoNoUserJoin>("EventUserJoin");
 		return peer;
 	}

@@ -96,21 +96,18 @@ static void add_number(Buf *b, long long v)
 /* Adds an LPWStr (UTF-16) as UTF-8. */
 static void add_text(Buf *b, const char16_t *s)
 {
+	static const unsigned char lead[] = {0, 0, 0xC0, 0xE0, 0xF0};
 	Buf out = {0};
-	add(&out, "", 0);
 	for (size_t i = 0; s && s[i]; i++) {
 		uint32_t c = s[i];
 		if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
 			c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-		char u[4] = {c, 0x80 | (c >> 12 & 63), 0x80 | (c >> 6 & 63), 0x80 | (c & 63)};
-		if (c < 0x80)
-			add(&out, u, 1);
-		else if (c < 0x800)
-			add(&out, (char[]){0xC0 | c >> 6, u[3]}, 2);
-		else if (c < 0x10000)
-			add(&out, (char[]){0xE0 | c >> 12, u[2], u[3]}, 3);
-		else
-			add(&out, (char[]){0xF0 | c >> 18, u[1], u[2], u[3]}, 4);
+		char u[4];
+		int n = c < 0x80 ? 1 : c < 0x800 ? 2 : c < 0x10000 ? 3 : 4;
+		for (int k = n - 1; k > 0; k--, c >>= 6)
+			u[k] = 0x80 | (c & 63);
+		u[0] = lead[n] | c;
+		add(&out, u, n);
 	}
 	add_field(b, out.s, out.n);
 	free(out.s);
