@@ -24,7 +24,7 @@ public static class Example
 	}
 
 	// Runs one line as the public call of CaldafenMatchSDK that it names; returns what the call returns.
-	static public object Run(string line)
+	static object Run(string line)
 	{
 		string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		MethodInfo method = typeof(CaldafenMatchSDK).GetMethods(BindingFlags.Public | BindingFlags.Static).First(m =>
@@ -43,7 +43,7 @@ public static class Example
 		return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type);
 	}
 
-	static public string Show(object value)
+	static string Show(object value)
 	{
 		if (value is string || value == null)
 			return value as string == "" ? "\"\"" : value as string;
