@@ -17,7 +17,7 @@ using Xunit;
 // program, run as a child process fed its commands.
 public abstract class SdkTest : IDisposable
 {
-	static readonly string Server = "127.0.0.1:" + ((IPEndPoint)ElnoNoServer.Listen("127.0.0.1:0").LocalEndpoint).Port;
+	static readonly string Server = "localhost:" + ((IPEndPoint)ElnoNoServer.Listen("localhost:0").LocalEndpoint).Port;
 	readonly List<(string name, object[] args)> events = new List<(string, object[])>();
 	readonly List<Peer> peers = new List<Peer>();
 

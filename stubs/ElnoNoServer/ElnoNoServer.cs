@@ -63,7 +63,8 @@ public class ElnoNoServer
 	static public TcpListener Listen(string hostPort)
 	{
 		int colon = hostPort.LastIndexOf(':');
-		var listener = new TcpListener(IPAddress.Parse(hostPort[..colon]), int.Parse(hostPort[(colon + 1)..]));
+		string host = hostPort[..colon];
+		var listener = new TcpListener(IPAddress.TryParse(host, out IPAddress address) ? address : Dns.GetHostAddresses(host)[0], int.Parse(hostPort[(colon + 1)..]));
 		var server = new ElnoNoServer();
 		listener.Start();
 		new Thread(() => {
