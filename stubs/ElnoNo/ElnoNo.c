@@ -2,7 +2,7 @@
  * It exports every entry point that NativeAPI.cs imports and sends each call as one text line to the stand-in
  * server (stubs/ElnoNoServer) named by ELNONO_SERVER (host:port, default 127.0.0.1:7777). A thread queues the
  * server's event lines; ElnoNo_RunCallback hands them, in order and on the caller's thread, to the callbacks of
- * ElnoNo_RegisterCallback, as the structs that NativeCallback.mm.cs declares.
+ * ElnoNo_RegisterCallback, as the structs that NativeCallback.cs declares.
  * Protocol: one line per call (its ElnoNoFunctionType number, then its arguments) and per event (its name, function
  * type, result, message, then its fields); fields separated by spaces, each percent-encoded UTF-8, an array as its
  * count followed by its fields. */
