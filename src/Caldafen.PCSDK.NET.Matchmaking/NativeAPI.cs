@@ -13,7 +13,7 @@ namespace Caldafen.PCSDK.NET.Matchmaking
         public static extern void RegisterCallback(ref NativeCallback callback);
 
         [DllImport(DLL_NAME, CallingConvention = CALLING)]
-        public static extern bool ElnoNo_Init(int logleve);
+        public static extern bool ElnoNo_Init(int logLevel);
 
         [DllImport(DLL_NAME, CallingConvention = CALLING)]
         public static extern void ElnoNo_UnInit();

@@ -118,19 +118,19 @@ namespace Caldafen.PCSDK.NET.Matchmaking
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnRecvLobbyMessage(
-            Error_t error, RecvLobbyMessage_t channelMessage);
+            Error_t error, RecvLobbyMessage_t recvLobbyMessage);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnSendLobbyMessage(
-            Error_t error, SendLobbyMessage_t channelMessage);
+            Error_t error, SendLobbyMessage_t sendLobbyMessage);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnRecvLobbyBinarydata(
-            Error_t error, RecvLobbyBinarydata_t channelMessage);
+            Error_t error, RecvLobbyBinarydata_t recvLobbyBinarydata);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnSendLobbyBinarydata(
-            Error_t error, SendLobbyBinarydata_t channelMessage);
+            Error_t error, SendLobbyBinarydata_t sendLobbyBinarydata);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnStartGame(
@@ -146,11 +146,11 @@ namespace Caldafen.PCSDK.NET.Matchmaking
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnSendLobbyInvitation(
-            Error_t error, SendLobbyInvitation_t channelInvitation);
+            Error_t error, SendLobbyInvitation_t sendLobbyInvitation);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnRecvLobbyInvitation(
-            Error_t error, RecvLobbyInvitation_t channelInvitation);
+            Error_t error, RecvLobbyInvitation_t recvLobbyInvitation);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnSendRejectLobbyInvitation(
@@ -170,7 +170,7 @@ namespace Caldafen.PCSDK.NET.Matchmaking
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnGetMyLobbyList(
-            Error_t error, GetMyLobbyList_t channelList);
+            Error_t error, GetMyLobbyList_t getMyLobbyList);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void OnKickUser(
@@ -707,12 +707,12 @@ namespace Caldafen.PCSDK.NET.Matchmaking
         {
             [MarshalAs(UnmanagedType.LPWStr)] internal string lobby;
             internal IntPtr lobbyDataArray;
-            internal int lobbyCount;
+            internal int lobbyDataCount;
 
             internal ElnoNoGetLobbyData ToStruct()
             {
                 return new ElnoNoGetLobbyData(lobby,
-                    Util.MarshalPtrToMetaDataArray(lobbyDataArray, lobbyCount));
+                    Util.MarshalPtrToMetaDataArray(lobbyDataArray, lobbyDataCount));
             }
         }
 
