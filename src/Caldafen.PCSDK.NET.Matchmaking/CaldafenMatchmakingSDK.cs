@@ -460,14 +460,13 @@ namespace Caldafen.PCSDK.NET.Matchmaking
 				metaRef[i].value = metaArray[i].value;
 				IntPtr targetPtr = new IntPtr(nPtr);
 				Marshal.StructureToPtr(metaRef[i], targetPtr, false);
-				nPtr += (Int64)Marshal.SizeOf(typeof(Metadata_t));
+				nPtr += Marshal.SizeOf(typeof(Metadata_t));
 			}
 			return ptr;
 		}
 
 		internal static byte[] MarshalPtrToByteArray(IntPtr arrayPtr, int arrayCount)
 		{
-			int size = Marshal.SizeOf(typeof(byte));
 			byte[] byteArray = new byte[arrayCount];
 			Marshal.Copy(arrayPtr, byteArray, 0, arrayCount);
 			return byteArray;
