@@ -4,7 +4,7 @@ using Caldafen.PCSDK.NET.Matchmaking;
 using Xunit;
 using static Caldafen.PCSDK.NET.Matchmaking.ElnoNoResult;
 
-// Jobs 10 to 19: what members do inside a lobby, and friends.
+// What members do inside a lobby, and friends.
 public class InLobbyTests : SdkTest
 {
 	[Fact]

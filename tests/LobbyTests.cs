@@ -3,7 +3,7 @@ using System.Linq;
 using Caldafen.PCSDK.NET.Matchmaking;
 using Xunit;
 
-// Jobs 1 to 9: initialize, connect, create, join, quick match, leave, destroy, search, my lobbies.
+// Initialize, connect, create, join, quick match, leave, destroy, search, my lobbies.
 public class LobbyTests : SdkTest
 {
 	[Fact]
